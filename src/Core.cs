@@ -301,8 +301,8 @@ namespace GxSetup {
     }
     static void Shortcut(string lnkPath) {
       Directory.CreateDirectory(Path.GetDirectoryName(lnkPath));
-      Type shellType = Type.GetTypeFromProgID("WScript.Shell");
-      object shell = Activator.CreateInstance(shellType);
+      object shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
+      Type shellType = shell.GetType();
       object lnk = shellType.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnkPath });
       Type t = lnk.GetType();
       string target = Path.Combine(InstallRoot, AppExe);
