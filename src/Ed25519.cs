@@ -1,7 +1,7 @@
+using System;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Security;
-using System;
 
 namespace GxSetup {
   /// <summary>
