@@ -51,7 +51,7 @@ namespace GxSetup.Tests {
       string file = Path.Combine(root, "activation.json");
       File.WriteAllText(file, "{\"package_key\":\"AAAA\"}");
       Assert.Equal("This is not an activation file.", Refusal(() => Core.Run("", file, null, (text, pct) => { })));
-      Assert.Equal("The licence from the server is damaged.", Refusal(() => Core.CheckLease("a.b.c", Core.Device())));
+      Assert.Equal("The licence from the server is damaged.", Refusal(() => Core.CheckLease("a.b.c", "device")));
     }
 
     [Fact]

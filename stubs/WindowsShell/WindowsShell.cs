@@ -7,16 +7,17 @@ using System.Runtime.InteropServices;
 namespace GxSetup.Stubs {
   [ProgId("WScript.Shell")]
   public class WindowsShell {
-    public Shortcut CreateShortcut(string path) { return new Shortcut { FullName = path }; }
+    public Shortcut CreateShortcut(string path) { return new Shortcut(path); }
   }
   public class Shortcut {
-    public string FullName { get; set; }
+    readonly string path;
+    public Shortcut(string path) { this.path = path; }
     public string TargetPath { get; set; }
     public string WorkingDirectory { get; set; }
     public string IconLocation { get; set; }
     public string Description { get; set; }
     public void Save() {
-      File.WriteAllLines(FullName, new[] {
+      File.WriteAllLines(path, new[] {
         "TargetPath=" + TargetPath, "WorkingDirectory=" + WorkingDirectory,
         "IconLocation=" + IconLocation, "Description=" + Description });
     }
