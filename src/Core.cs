@@ -8,6 +8,7 @@ using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Win32;
 using System.Web.Script.Serialization;
@@ -352,7 +353,8 @@ namespace GxSetup {
       if (!self.StartsWith(InstallRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return false;
       string copy = Path.Combine(Path.GetTempPath(), "gx-setup-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".exe");
       File.Copy(self, copy, true);
-      Process.Start(new ProcessStartInfo(copy, string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false });
+      // Backslashes before a quote or at the end are doubled and quotes escaped, so "E:\" stays one argument.
+      Process.Start(new ProcessStartInfo(copy, string.Join(" ", args.Select(a => "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)$", @"$1$1") + "\""))) { UseShellExecute = false });
       return true;
     }
 

@@ -101,9 +101,12 @@ namespace GxSetup.Tests {
       Directory.CreateDirectory(installed);
       File.Copy(Built, Path.Combine(installed, "gx-setup.exe"));
       int exit;
+      File.WriteAllText(Path.Combine(home, "activation.json"), "{}");
+      // A drive root such as E:\ reaches the temp copy as one argument; Setup quotes plainly, so its backslash is doubled here.
+      Assert.Contains("This is not an activation file.", Setup(Path.Combine(installed, "gx-setup.exe"), out exit, Path.Combine(home, "activation.json"), @"E:\\"));
       Assert.Contains("Uninstalled.", Setup(Path.Combine(installed, "gx-setup.exe"), out exit, "/uninstall"));
       Assert.Equal(0, exit);
-      Assert.Single(Directory.GetFiles(Path.Combine(home, "tmp"), "gx-setup-*.exe"));
+      Assert.Equal(2, Directory.GetFiles(Path.Combine(home, "tmp"), "gx-setup-*.exe").Length);
       Assert.False(Directory.Exists(installed));
     }
 
