@@ -17,7 +17,7 @@ namespace GxSetup {
   internal static class Core {
     const string AppExe = "galleRa results by Garvodex Pelvonor.exe";
     const string AppName = "galleRa results by Garvodex Pelvonor";
-    const string Shortcut_ = "galleRa results.lnk";
+    const string ShortcutFile = "galleRa results.lnk";
     const string Id = "gx-results";
     const string PkgPrefix = "galleRa-Results";
     const string PkgExt = ".pkg";
@@ -296,8 +296,8 @@ namespace GxSetup {
       Directory.Move(fresh, root);
       // A locked ".old" is left behind; the next install deletes it.
       try { if (Directory.Exists(old)) Directory.Delete(old, true); } catch { }
-      Shortcut(Path.Combine(Desktop, Shortcut_));
-      Shortcut(Path.Combine(StartMenu, Shortcut_));
+      Shortcut(Path.Combine(Desktop, ShortcutFile));
+      Shortcut(Path.Combine(StartMenu, ShortcutFile));
       Register(version);
     }
     static void Shortcut(string lnkPath) {
@@ -336,7 +336,7 @@ namespace GxSetup {
     public static void Uninstall() {
       WaitForAppClosed();
       if (Directory.Exists(InstallRoot)) Directory.Delete(InstallRoot, true);
-      foreach (string lnk in new[] { Path.Combine(Desktop, Shortcut_), Path.Combine(StartMenu, Shortcut_) })
+      foreach (string lnk in new[] { Path.Combine(Desktop, ShortcutFile), Path.Combine(StartMenu, ShortcutFile) })
         if (File.Exists(lnk)) File.Delete(lnk);
       if (TestRoot != null) { string f = Path.Combine(TestRoot, "uninstall-entry.json"); if (File.Exists(f)) File.Delete(f); }
       else Registry.CurrentUser.DeleteSubKeyTree(UninstallReg, false);
