@@ -303,8 +303,7 @@ namespace GxSetup {
     static void Shortcut(string lnkPath) {
       Directory.CreateDirectory(Path.GetDirectoryName(lnkPath));
       object shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
-      Type shellType = shell.GetType();
-      object lnk = shellType.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnkPath });
+      object lnk = shell.GetType().InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnkPath });
       Type t = lnk.GetType();
       string target = Path.Combine(InstallRoot, AppExe);
       t.InvokeMember("TargetPath", BindingFlags.SetProperty, null, lnk, new object[] { target });
